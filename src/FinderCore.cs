@@ -338,7 +338,7 @@ namespace Finder
 
         /// <summary>
         /// Order matters because checks are substring matches: crop and resin/suevite/meteoric win
-        /// before any metal, and "tin" also matches longer codes not caught by an earlier check.
+        /// before any metal, and "platinum" before "tin", which it contains.
         /// </summary>
         private static int GetColorFromCode(string code)
         {
@@ -352,11 +352,11 @@ namespace Finder
             if (code.Contains("gold")) return ColorUtil.ToRgba(255, 255, 215, 0);
             if (code.Contains("silver") || code.Contains("galena") || code.Contains("lead")) return ColorUtil.ToRgba(255, 192, 192, 192);
             if (code.Contains("iron") || code.Contains("hematite") || code.Contains("magnetite") || code.Contains("limonite")) return ColorUtil.ToRgba(255, 161, 157, 148);
+            if (code.Contains("platinum")) return ColorUtil.ToRgba(255, 229, 228, 226);
             if (code.Contains("cassiterite") || code.Contains("tin")) return ColorUtil.ToRgba(255, 80, 80, 80);
             if (code.Contains("sphalerite") || code.Contains("zinc")) return ColorUtil.ToRgba(255, 200, 200, 150);
             if (code.Contains("bismuth")) return ColorUtil.ToRgba(255, 255, 0, 255);
             if (code.Contains("chromite")) return ColorUtil.ToRgba(255, 50, 50, 50);
-            if (code.Contains("platinum")) return ColorUtil.ToRgba(255, 229, 228, 226);
             if (code.Contains("titanium") || code.Contains("ilmenite")) return ColorUtil.ToRgba(255, 120, 120, 120);
             if (code.Contains("uranium")) return ColorUtil.ToRgba(255, 50, 255, 50);
             if (code.Contains("corundum") || code.Contains("corrundum")) return ColorUtil.ToRgba(255, 255, 50, 50);
