@@ -41,6 +41,8 @@ namespace Finder.Tests
 
         private string ConfigPath => Path.Combine(_configFolder, "FinderConfig.json");
 
+        private JObject StoredSettings => JObject.Parse(File.ReadAllText(ConfigPath));
+
         private void WriteConfig(string json)
         {
             Directory.CreateDirectory(_configFolder);
@@ -88,7 +90,7 @@ namespace Finder.Tests
             PutBlock("looseores-nativecopper-granite", 2, 0, 2);
             _mod.StartClientSide(_api);
 
-            var settings = JObject.Parse(File.ReadAllText(ConfigPath));
+            var settings = StoredSettings;
             Assert.Equal(FinderConfig.DefaultScanRange, (int)settings["ScanRange"]);
             Assert.True((bool)settings["ParticlesOn"]);
             Assert.Equal(new[] { (2.5, 0.125, 2.5) }, Spots(Run()));
@@ -133,7 +135,7 @@ namespace Finder.Tests
             _mod.StartClientSide(_api);
             Assert.Empty(Run());
 
-            var settings = JObject.Parse(File.ReadAllText(ConfigPath));
+            var settings = StoredSettings;
             Assert.False((bool)settings["ParticlesOn"]);
             settings["ParticlesOn"] = true;
             WriteConfig(settings.ToString());
@@ -154,7 +156,7 @@ namespace Finder.Tests
             var spawns = Run();
             Assert.Equal(new[] { (31.5, 0.125, 0.5) }, Spots(spawns));
             Assert.All(spawns, p => Assert.Equal(FinderConfig.MaxParticleGlow, p.Glow));
-            Assert.Equal(FinderConfig.MaxScanRange, (int)JObject.Parse(File.ReadAllText(ConfigPath))["ScanRange"]);
+            Assert.Equal(FinderConfig.MaxScanRange, (int)StoredSettings["ScanRange"]);
         }
 
         [Theory]
