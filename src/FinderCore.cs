@@ -414,11 +414,12 @@ namespace Finder
 
         /// <summary>
         /// A crop counts as mature when its stage equals or exceeds GrowthStages; the "stage"
-        /// variant is tried first, then the last code part.
+        /// variant is tried first, then the last code part. A block tracked by its code alone
+        /// (a berry bush) has no growth stages to wait for and always counts as mature.
         /// </summary>
         private static bool IsMatureCropBlock(Block block)
         {
-            if (block?.CropProps == null) return false;
+            if (block?.CropProps == null) return true;
 
             var growthStages = block.CropProps.GrowthStages;
             if (growthStages <= 0) return false;

@@ -121,10 +121,11 @@ namespace Finder.Tests
             PutBlock("log-resin-pine-ud", -2, 0, 2);
             PutBlock("crop-flax-9", 2, 0, -2, 9, "9");
             PutBlock("crop-flax-3", -2, 0, -2, 9, "3");
+            PutBlock("bigberrybush-blueberry-ripe", 0, 0, -3);
             PutBlock("looseores-nativecopper-granite", 0, 11, 0);
             _mod.StartClientSide(_api);
 
-            Assert.Equal(new[] { (2.5, 0.125, 2.5), (-1.5, 0.125, 2.5), (2.5, 0.125, -1.5) }.ToHashSet(), Spots(Run()));
+            Assert.Equal(new[] { (2.5, 0.125, 2.5), (-1.5, 0.125, 2.5), (2.5, 0.125, -1.5), (0.5, 0.125, -2.5) }.ToHashSet(), Spots(Run()));
         }
 
         [Fact]
