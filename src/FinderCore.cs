@@ -78,7 +78,7 @@ namespace Finder
             _bitsParticles.AddPos.Set(0.5, 0.5, 0.5);
             _bitsParticles.SelfPropelled = true;
             // Overwritten each visual pass with the configured glow level.
-            _bitsParticles.VertexFlags = 100;
+            _bitsParticles.VertexFlags = FinderConfig.DefaultParticleGlow;
         }
 
         /// <summary>
@@ -255,8 +255,8 @@ namespace Finder
             // 5%, with quantities also halved to 0.5.
             double chance = VisualParticleChance * amountPercent;
             
-            float minQ = (float)(1.0 * amountPercent); 
-            float addQ = (float)(1.0 * amountPercent);
+            float minQ = (float)(NormalMinParticleQuantity * amountPercent);
+            float addQ = (float)(NormalAddParticleQuantity * amountPercent);
 
             _bitsParticles.VertexFlags = config.GetClampedParticleGlow();
 
