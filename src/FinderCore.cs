@@ -110,8 +110,8 @@ namespace Finder
 
         public void OnGameTick(float deltaTime)
         {
-            var player = _capi?.World?.Player?.Entity;
-            if (player == null) return;
+            var playerEntity = _capi?.World?.Player?.Entity;
+            if (playerEntity == null) return;
 
             // A world switch must clear the sets first, otherwise entities and block positions
             // from the previous world would keep drawing particles.
@@ -123,9 +123,8 @@ namespace Finder
             }
 
             var config = GetConfig();
-            var isEnabled = config.IsActive;
 
-            if (!isEnabled)
+            if (!config.IsActive)
             {
                 // Clears once on the transition to disabled, and again if anything was tracked
                 // while disabled.
@@ -136,7 +135,6 @@ namespace Finder
 
             _wasEnabled = true;
 
-            var playerEntity = _capi.World.Player.Entity;
             // A new player entity (respawn or rejoin) invalidates the tracked state.
             if (_lastPlayerEntity != playerEntity)
             {
@@ -247,10 +245,9 @@ namespace Finder
 
             int scanRange = config.GetClampedScanRange();
 
-            double scanRangeDouble = scanRange;
             // Compared against squared horizontal distance, so the cutoff is a circle of radius
             // scanRange that ignores height.
-            double maxParticleRange = scanRangeDouble * scanRangeDouble;
+            double maxParticleRange = scanRange * scanRange;
             // With amount 100 each tracked target has a 10% chance per tick to emit; with 50 it is
             // 5%, with quantities also halved to 0.5.
             double chance = VisualParticleChance * amountPercent;
@@ -485,8 +482,7 @@ namespace Finder
         /// </summary>
         private static string GetSourceCodeForEntity(Entity entity)
         {
-            var entityItem = entity as EntityItem;
-            if (entityItem != null) return entityItem.Itemstack?.Collectible?.Code?.Path ?? "";
+            if (entity is EntityItem entityItem) return entityItem.Itemstack?.Collectible?.Code?.Path ?? "";
             return entity?.Code?.Path ?? "";
         }
 
