@@ -1,6 +1,5 @@
 using System;
 using Newtonsoft.Json;
-using Vintagestory.API.Client;
 
 namespace Finder
 {
